@@ -204,7 +204,7 @@ namespace BelmeFen
         /// An item with a single scan root is checked against that root only; otherwise any root in
         /// the list will do. Items that carry neither are rejected.
         /// </summary>
-        private static bool ValidateRoot(Dictionary<string, object> item, string path)
+        internal static bool ValidateRoot(Dictionary<string, object> item, string path)
         {
             string root = PerformanceData.String(item, "scanRoot");
             if (root.Length > 0) return SafeFileSystem.IsUnderRoot(path, root);

@@ -555,7 +555,7 @@ namespace BelmeFen
         /// <summary>
         /// Every argument is wrapped in quotes and its inner quotes are backslash-escaped.
         /// </summary>
-        private static string Quote(string value)
+        internal static string Quote(string value)
         {
             string escaped = (value ?? "").Replace("\"", "\\\"");
             // A trailing backslash is doubled so it does not escape the closing quote. For
