@@ -211,9 +211,9 @@ namespace BelmeFen
         }
 
         /// <summary>
-        /// Two-way exchange through folder/belmefen-vault.json: the folder's vault is merged in,
-        /// then the merged vault is written both here and there, each replaced file backed up
-        /// first, still encrypted.
+        /// Two-way exchange through folder/belmefen-vault.json, opened with sourcePassword: the
+        /// folder's vault is merged in, then the merged vault is written both here and there, each
+        /// replaced file backed up first, still encrypted.
         /// </summary>
         internal Dictionary<string, object> Sync(string folder, string sourcePassword, string resolve, bool confirmed)
         {
@@ -224,11 +224,11 @@ namespace BelmeFen
                 RequireUnlocked();
                 string remote = Path.Combine(folder, "belmefen-vault.json");
                 var result = new Dictionary<string, object> { { "added", 0 }, { "updated", 0 }, { "kept", 0 } };
+                byte[] remoteKey = key;
+                Dictionary<string, object> remoteKdf = kdf;
                 if (File.Exists(remote))
                 {
-                    byte[] sourceKey;
-                    Dictionary<string, object> sourceKdf;
-                    result = Merge(Open(remote, sourcePassword, out sourceKey, out sourceKdf), resolve);
+                    result = Merge(Open(remote, sourcePassword, out remoteKey, out remoteKdf), resolve);
                     if (VaultJson.Boolean(result, "conflict", false)) { result["action"] = "conflict"; return result; }
                     string stamp = DateTime.UtcNow.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture);
                     File.Copy(remote, remote + "." + stamp + ".bak", true);
@@ -236,7 +236,8 @@ namespace BelmeFen
                 }
                 result["action"] = File.Exists(remote) ? "merged" : "created";
                 Save();
-                File.Copy(vaultPath, remote, true);
+                // The folder's copy keeps the folder vault's own password and KDF parameters.
+                Save(remote, remoteKey, remoteKdf);
                 result["path"] = remote;
                 return result;
             }
@@ -287,15 +288,17 @@ namespace BelmeFen
             return EntryFields.All(field => VaultJson.String(left, field, "") == VaultJson.String(right, field, ""));
         }
 
-        private void Save()
+        private void Save() { Save(vaultPath, key, kdf); }
+
+        private void Save(string file, byte[] fileKey, Dictionary<string, object> fileKdf)
         {
             byte[] nonce = RandomBytes(12);
             byte[] plain = Encoding.UTF8.GetBytes(VaultJson.Serialize(new Dictionary<string, object> { { "entries", entries } }));
-            VaultFile.WriteJsonAtomic(vaultPath, new Dictionary<string, object>
+            VaultFile.WriteJsonAtomic(file, new Dictionary<string, object>
             {
-                { "version", 1 }, { "kdf", kdf },
+                { "version", 1 }, { "kdf", fileKdf },
                 { "cipher", new Dictionary<string, object> { { "name", "AES-256-GCM" }, { "nonce", Convert.ToBase64String(nonce) } } },
-                { "data", Convert.ToBase64String(Gcm(true, key, nonce, plain)) }
+                { "data", Convert.ToBase64String(Gcm(true, fileKey, nonce, plain)) }
             });
             Array.Clear(plain, 0, plain.Length);
         }

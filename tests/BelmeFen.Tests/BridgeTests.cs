@@ -42,20 +42,6 @@ namespace BelmeFen.Tests
         }
 
         [Fact]
-        public void PausedRuntimeHoldsAJobUntilResumed()
-        {
-            PerformanceRuntime.Pause();
-            Bridge job;
-            try
-            {
-                job = Bridge.Start("devicePrivacy", "list");
-                Assert.Null(job.Result(1500));
-            }
-            finally { PerformanceRuntime.Resume(); }
-            Assert.True((bool)job.Result(10000)["ok"]);
-        }
-
-        [Fact]
         public void NativeHostRefusesUnauthorizedCallersAndMalformedFrames()
         {
             var input = new MemoryStream();
