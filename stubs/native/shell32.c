@@ -1,12 +1,7 @@
 /* Stand-in for Windows shell32.dll: the two calls SafeFileSystem makes. The Recycle Bin is the
    folder $BELMEFEN_STUB_HOME/RecycleBin (default ~/.belmefen-stubs/RecycleBin). */
-#define _XOPEN_SOURCE 700
+#include "stub.h"
 #include <ftw.h>
-#include <stdint.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
 #include <unistd.h>
 
 /* SHFILEOPSTRUCTW as SafeFileSystem marshals it (natural alignment on x86-64 and arm64). */
@@ -24,29 +19,10 @@ typedef struct {
 #define FO_DELETE 3
 #define FOF_ALLOWUNDO 0x40
 
-/* UTF-16 to UTF-8; returns the number of UTF-16 units read, the terminating NUL included. */
-static size_t to_utf8(const uint16_t *in, char *out, size_t size) {
-    size_t i = 0, o = 0;
-    for (; in[i]; i++) {
-        uint32_t c = in[i];
-        if (c >= 0xD800 && c < 0xDC00 && in[i + 1] >= 0xDC00 && in[i + 1] < 0xE000) c = 0x10000 + ((c - 0xD800) << 10) + (in[++i] - 0xDC00);
-        if (o + 5 >= size) break;
-        if (c < 0x80) out[o++] = (char)c;
-        else if (c < 0x800) { out[o++] = 0xC0 | (c >> 6); out[o++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { out[o++] = 0xE0 | (c >> 12); out[o++] = 0x80 | ((c >> 6) & 0x3F); out[o++] = 0x80 | (c & 0x3F); }
-        else { out[o++] = 0xF0 | (c >> 18); out[o++] = 0x80 | ((c >> 12) & 0x3F); out[o++] = 0x80 | ((c >> 6) & 0x3F); out[o++] = 0x80 | (c & 0x3F); }
-    }
-    out[o] = 0;
-    return i + 1;
-}
-
 static void bin_folder(char *out, size_t size) {
-    const char *home = getenv("BELMEFEN_STUB_HOME");
-    char base[4096];
-    if (home && *home) snprintf(base, sizeof base, "%s", home);
-    else snprintf(base, sizeof base, "%s/.belmefen-stubs", getenv("HOME") ? getenv("HOME") : ".");
-    mkdir(base, 0755);
-    snprintf(out, size, "%s/RecycleBin", base);
+    char home[4096];
+    stub_home(home, sizeof home);
+    snprintf(out, size, "%s/RecycleBin", home);
     mkdir(out, 0755);
 }
 
