@@ -86,7 +86,9 @@ namespace BelmeFen
                         // A pid whose start time differs from the scan belongs to another process.
                         if (process.HasExited || StartTimeUtc(process) != PerformanceData.String(item, "startTimeUtc")) throw new InvalidOperationException("进程已退出或 PID 已被其他进程复用，请重新扫描。");
                         process.Kill();
-                        if (!process.WaitForExit(5000)) throw new InvalidOperationException("进程未在 5 秒内退出。");
+                        // Polled rather than waited for: Mono cannot wait on a process it did not start.
+                        for (int wait = 0; wait < 50 && !process.HasExited; wait++) await Task.Delay(100).ConfigureAwait(false);
+                        if (!process.HasExited) throw new InvalidOperationException("进程未在 5 秒内退出。");
                     }
                     result["ok"] = true; result["detail"] = "进程已结束。";
                     freed += PerformanceData.Long(item, "size");
