@@ -82,7 +82,7 @@ namespace BelmeFen
         {
             string raw = VaultJson.Serialize(request);
             AppendLog("> " + raw);
-            var unused = FeatureBridge.HandleAsync(raw, Reply);
+            _ = FeatureBridge.HandleAsync(raw, Reply);
         }
 
         private void Reply(string message)
