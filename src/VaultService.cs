@@ -140,7 +140,6 @@ namespace BelmeFen
             if (digits) classes.Add("0123456789");
             if (symbols) classes.Add("!@#$%^&*()-_=+[]{};:,.?/");
             if (classes.Count == 0) throw new ArgumentException("至少选择一种字符类型。");
-            if (length < classes.Count) throw new ArgumentException("密码长度不足以包含所选字符类型。");
             string all = string.Concat(classes);
             // One character of each chosen class first, the rest from all of them, then shuffled.
             var chars = classes.Select(set => set[RandomIndex(set.Length)]).ToList();
