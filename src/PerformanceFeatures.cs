@@ -159,10 +159,10 @@ namespace BelmeFen
             // mean the plan held duplicates; the bin is emptied at most once per apply.
             if (recycleSelection.Count > 1) throw new InvalidOperationException("回收站项目只能选择一次。");
             var fileItems = selected.Where(x => PerformanceData.String(x, "kind") != "recycleBin").ToList();
-            // Ordinary files are recycled first and the bin is emptied afterwards; the
-            // current-contents check below runs after this step, so the two stay consistent only
-            // as long as this order holds.
-            var results = await PerformanceFileOperations.RecycleFilesAsync("clean", request, planId, fileItems, ValidateRoot, progress, cancellationToken).ConfigureAwait(false);
+            // The bin is checked and emptied first and ordinary files are recycled afterwards, so
+            // the files moved into the bin by this apply neither fail the current-contents check
+            // nor are emptied with it.
+            var results = new List<Dictionary<string, object>>();
             foreach (var item in recycleSelection)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -191,6 +191,7 @@ namespace BelmeFen
                 // and falls back to the success detail.
                 FeatureJournal.Write("clean", "emptyRecycleBin", request.RequestId, planId, PerformanceData.Bool(result, "ok") ? "success" : "error", PerformanceData.String(result, "error", PerformanceData.String(result, "detail")), result);
             }
+            results.AddRange(await PerformanceFileOperations.RecycleFilesAsync("clean", request, planId, fileItems, ValidateRoot, progress, cancellationToken).ConfigureAwait(false));
             // The plan is removed even when some items failed, so every retry needs a new scan and
             // its own plan id.
             FeaturePlans.Remove(planId);

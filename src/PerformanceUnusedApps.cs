@@ -49,7 +49,7 @@ namespace BelmeFen
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var exeNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                AddExecutableName(exeNames, ExecutableFromCommand(PerformanceData.String(app, "displayIcon")));
+                AddExecutableName(exeNames, ExecutableFromCommand(Regex.Replace(PerformanceData.String(app, "displayIcon"), @",\s*-?\d+\s*$", "")));
                 string uninstallExe = ExecutableFromCommand(PerformanceData.String(app, "uninstallString"));
                 // msiexec, rundll32 and cmd are shared by many uninstallers, so matching on them
                 // would link an app to unrelated usage; only the app's own uninstaller exe counts.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace BelmeFen.Tests
@@ -51,10 +51,34 @@ namespace BelmeFen.Tests
                 input.Write(System.BitConverter.GetBytes(payload.Length), 0, 4);
                 input.Write(payload, 0, payload.Length);
             }
-            input.Position = 0;
+            var host = Launch(Bridge.TempFolder(), "chrome-extension://" + new string('b', 32) + "/");
+            host.StandardInput.BaseStream.Write(input.ToArray(), 0, (int)input.Length);
+            host.StandardInput.Close();
             var output = new MemoryStream();
-            NativeMessagingHost.ProcessMessages(input, output, VaultService.Default, false, CancellationToken.None);
+            host.StandardOutput.BaseStream.CopyTo(output);
+            Assert.True(host.WaitForExit(30000));
             Assert.Equal(new[] { "unauthorized-extension", "invalid-message" }, ReadErrors(output));
+        }
+
+        [Fact]
+        public void ProtocolStartSignalsTheRunningWindowAndOpensNone()
+        {
+            string data = Bridge.TempFolder(), url = "belmefen://open?page=clean";
+            Assert.True(Launch(data, url).WaitForExit(30000));
+            string folder = Path.Combine(data, "BelmeFenPCManager"), log = File.ReadAllText(Path.Combine(folder, "debug.log"));
+            Assert.Equal(url, File.ReadAllText(Path.Combine(folder, "activate.signal")));
+            Assert.Contains(" PROTOCOL " + url, log);
+            Assert.DoesNotContain("APPLICATION_RUN_BEGIN", log);
+        }
+
+        /// <summary>
+        /// Starts the built program as the browser does, with its data in dataHome.
+        /// </summary>
+        private static Process Launch(string dataHome, string argument)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + typeof(FeatureBridge).Assembly.Location + "\" \"" + argument + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
+            return Process.Start(info);
         }
 
         private static string[] ReadErrors(MemoryStream output)

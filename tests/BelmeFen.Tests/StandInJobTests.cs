@@ -107,9 +107,11 @@ namespace BelmeFen.Tests
             Assert.False((bool)Bridge.Run("clean", "apply", empty)["ok"]);
             Assert.Equal(3, Directory.GetFiles(bin).Length);
 
-            scan = Bridge.Run("clean", "scan", Options("temp", false));
-            Assert.True((bool)Bridge.Run("clean", "apply", Options("planId", scan["planId"], "items", new[] { "recycle-bin" }, "confirmed", true))["ok"]);
-            Assert.Empty(Directory.GetFileSystemEntries(bin));
+            File.WriteAllText(tempFile, "temporary again");
+            scan = Bridge.Run("clean", "scan");
+            var both = Options("planId", scan["planId"], "items", new[] { Id(Find(scan, "path", tempFile)), "recycle-bin" }, "confirmed", true);
+            Assert.True((bool)Bridge.Run("clean", "apply", both)["ok"]);
+            Assert.Equal(new[] { "old.tmp" }, Directory.GetFiles(bin).Select(Path.GetFileName));
         }
 
         [Fact]
@@ -123,8 +125,14 @@ namespace BelmeFen.Tests
             {
                 key.SetValue("DisplayName", name);
                 key.SetValue("UninstallString", "\"" + uninstaller + "\"");
+                key.SetValue("DisplayIcon", Path.Combine(folder, "app.exe") + ",0");
             }
+            var record = new byte[72];
+            BitConverter.GetBytes(DateTime.UtcNow.AddDays(-5).ToFileTimeUtc()).CopyTo(record, 60);
+            using (var count = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Explorer\UserAssist\{Test}\Count"))
+                count.SetValue(PerformanceUnusedApps.Rot13(Path.Combine(folder, "app.exe")), record, RegistryValueKind.Binary);
             var scan = Bridge.Run("unusedApps", "scan");
+            Assert.Equal("UserAssist", Find(scan, "name", name)["usageSource"]);
             var options = Options("planId", scan["planId"], "items", new[] { Id(Find(scan, "name", name)) });
             Assert.False((bool)Bridge.Run("unusedApps", "apply", options)["ok"]);
             Assert.True(Directory.Exists(keyFolder));
@@ -132,6 +140,7 @@ namespace BelmeFen.Tests
             var result = Bridge.Run("unusedApps", "apply", options);
             Assert.True((bool)result["ok"], (string)result["msg"]);
             Assert.False(Directory.Exists(keyFolder));
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Explorer\UserAssist\{Test}", false);
         }
 
         [Fact]
@@ -144,6 +153,18 @@ namespace BelmeFen.Tests
 ""Smart"":[{""InstanceName"":""X_GOOD0001_0"",""PredictFailure"":false,""Reason"":0},{""InstanceName"":""X_FAIL0002_0"",""PredictFailure"":true,""Reason"":0}]}");
             var scan = Bridge.Run("diskHealth", "scan");
             Assert.Equal(new[] { "良好", "风险", "未知" }, Bridge.Items(scan).Select(item => (string)item["health"]));
+        }
+
+        [Fact]
+        public void DiskScanListsEventsAndChkdskResultsAndRefusesFixesOutsideApply()
+        {
+            var scan = Bridge.Run("diskScan", "scan", Options("allDrives", true));
+            Assert.True((bool)scan["ok"], (string)scan["msg"]);
+            Assert.Equal(2, Bridge.Items(scan).Count(item => (string)item["kind"] == "wer"));
+            Assert.Equal(3, Find(scan, "drive", "/")["exitCode"]);
+            Assert.False((bool)Bridge.Run("diskScan", "scan", Options("fix", true))["ok"]);
+            var wer = Bridge.Items(scan).First(item => (string)item["kind"] == "wer");
+            Assert.False((bool)Bridge.Run("diskScan", "apply", Options("planId", scan["planId"], "items", new[] { Id(wer) }, "fix", true, "confirmed", true))["ok"]);
         }
 
         [Fact]

@@ -89,21 +89,16 @@ namespace BelmeFen.Tests
         [Fact]
         public void ExportThenImportWithAConflictResolvedByIncoming()
         {
-            string id = NewVault(), folder = Bridge.TempFolder(), export = Path.Combine(folder, "export.json");
-            var second = new VaultService(Path.Combine(folder, "second.json"));
-            second.Create("master-B", false);
+            string id = NewVault(), export = Path.Combine(Bridge.TempFolder(), "export.json");
             Assert.True((bool)Manager("export", "path", export)["ok"]);
-            Assert.Equal(1, second.Import(export, "master-A", "merge", "", false)["added"]);
-
-            Manager("save", "id", id, "title", "Renamed", "site", "https://shop.example", "username", "ann");
             Assert.False((bool)Manager("export", "path", export)["ok"]);
-            Assert.True((bool)Manager("export", "path", export, "confirmed", true)["ok"]);
-            Assert.Throws<CryptographicException>(() => second.Import(export, "wrong", "merge", "", false));
-            var conflict = second.Import(export, "master-A", "merge", "", false);
-            Assert.True((bool)conflict["conflict"]);
-            Assert.Equal("Shop", second.ListEntries(null).Single()["title"]);
-            Assert.Equal(1, second.Import(export, "master-A", "merge", "incoming", false)["updated"]);
-            Assert.Equal("Renamed", second.ListEntries(null).Single()["title"]);
+            Manager("save", "id", id, "title", "Renamed", "site", "https://shop.example", "username", "ann");
+            Assert.False((bool)Manager("import", "path", export, "sourcePassword", "wrong")["ok"]);
+            var conflict = Manager("import", "path", export, "sourcePassword", "master-A");
+            Assert.False((bool)conflict["ok"]);
+            Assert.Equal(new object[] { id }, VaultJson.Array(Data(conflict)["conflictIds"]));
+            Assert.Equal(1, Data(Manager("import", "path", export, "sourcePassword", "master-A", "resolve", "incoming"))["updated"]);
+            Assert.Equal("Shop", VaultJson.Object(VaultJson.Array(Data(Manager("list"))["entries"]).Single())["title"]);
         }
 
         [Fact]
