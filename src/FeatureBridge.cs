@@ -110,7 +110,14 @@ namespace BelmeFen
                 throw new InvalidOperationException("cancel 必须提供 options.targetRequestId。");
 
             RunningFeature running;
-            if (!Running.TryGetValue(targetRequestId, out running))
+            bool found = Running.TryGetValue(targetRequestId, out running);
+            // Cancel only signals the token; the job stops at its next check, in the module or in
+            // the progress callback, and its own featureResult later reports cancelled. A job that
+            // ended between the lookup and the cancel has disposed its token source, and is not
+            // found, like one that ended before.
+            try { if (found) running.Cancellation.Cancel(); }
+            catch (ObjectDisposedException) { found = false; }
+            if (!found)
             {
                 SendResult(reply, request, FeatureResponse.Error(
                     "未找到正在运行的任务：" + targetRequestId,
@@ -118,9 +125,6 @@ namespace BelmeFen
                 return;
             }
 
-            // Cancel only signals the token; the job stops at its next check, in the module or in
-            // the progress callback, and its own featureResult later reports cancelled.
-            running.Cancellation.Cancel();
             FeatureJournal.Write(
                 running.Request.Feature,
                 "cancel",

@@ -254,8 +254,10 @@ namespace BelmeFen
                 {
                     pipe = CreatePipeServer();
                     // The pipe is published under the gate before it blocks in WaitForConnection,
-                    // so StopVaultIpc or CloseVaultIpcClients can dispose it and unblock the wait.
+                    // so StopVaultIpc or CloseVaultIpcClients can dispose it and unblock the wait;
+                    // a stop that came before the pipe was published ends the loop here.
                     lock (IpcGate) currentClient = pipe;
+                    cancellationToken.ThrowIfCancellationRequested();
                     pipe.WaitForConnection();
                     ProcessMessages(pipe, pipe, VaultService.Default, true, cancellationToken);
                 }

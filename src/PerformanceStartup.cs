@@ -182,12 +182,12 @@ namespace BelmeFen
                                 CultureInfo.InvariantCulture) ?? "";
                             bool enabled = !storedCommand.StartsWith(DisabledPrefix, StringComparison.Ordinal);
                             string originalCommand = enabled ? storedCommand : DecodeDisabled(storedCommand);
-                            // The display path includes the hive and value name. The Id is built
-                            // from it, so the same value seen through both HKLM views gets the
-                            // same display path.
+                            // The display path includes the hive and value name, so a value of
+                            // the same name under both HKLM views gets the same display path; the
+                            // Id adds the view, so each of the two keeps an id of its own.
                             string displayPath = hiveName + "\\" + location.Path + "\\" + valueName;
                             Dictionary<string, object> item = PerformanceData.Item(
-                                PerformanceData.Id("registry", displayPath), valueName, displayPath, originalCommand, 0);
+                                PerformanceData.Id("registry", location.View + ":" + displayPath), valueName, displayPath, originalCommand, 0);
                             item["kind"] = "registry";
                             item["enabled"] = enabled;
                             item["hive"] = location.Hive.ToString();
@@ -204,10 +204,10 @@ namespace BelmeFen
                         }
                     }
                 }
-                catch (Exception error) when (error is UnauthorizedAccessException || error is IOException || error is System.Security.SecurityException)
+                catch (Exception error) when (error is UnauthorizedAccessException || error is IOException || error is System.Security.SecurityException || error is InvalidOperationException)
                 {
-                    // Only access and I/O failures are collected per location. Other exceptions,
-                    // including a corrupt disabled value, are not caught here.
+                    // Access and I/O failures and a corrupt disabled value are collected per
+                    // location. Other exceptions are not caught here.
                     errors.Add(location.Hive + "\\" + location.Path + ": " + error.Message);
                 }
             }

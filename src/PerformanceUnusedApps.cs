@@ -214,7 +214,7 @@ namespace BelmeFen
                                     items.Add(item);
                                 }
                             }
-                            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException || ex is FormatException || ex is OverflowException)
+                            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.Security.SecurityException || ex is IOException || ex is FormatException || ex is OverflowException)
                             {
                                 if (errors.Count < 100) errors.Add(name + ": " + ex.Message);
                             }

@@ -292,10 +292,21 @@ namespace BelmeFen
                 {
                     // HEAD 失败不是 HTTP 风险信号；改用 0-0 GET 并立即释放连接，仅读取状态和跳转头。
                     errorResponse.Dispose();
-                    using (HttpWebResponse response = await GetHeadersAsync(current, "GET", cancellationToken).ConfigureAwait(false))
+                    try
                     {
-                        status = response.StatusCode;
-                        location = response.Headers["Location"];
+                        using (HttpWebResponse response = await GetHeadersAsync(current, "GET", cancellationToken).ConfigureAwait(false))
+                        {
+                            status = response.StatusCode;
+                            location = response.Headers["Location"];
+                        }
+                    }
+                    catch (WebException ex) when (ex.Response is HttpWebResponse)
+                    {
+                        using (HttpWebResponse failedResponse = (HttpWebResponse)ex.Response)
+                        {
+                            status = failedResponse.StatusCode;
+                            location = failedResponse.Headers["Location"];
+                        }
                     }
                 }
                 // This is set only after a response was received. A failed first request throws

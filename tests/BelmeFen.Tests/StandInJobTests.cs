@@ -38,9 +38,13 @@ namespace BelmeFen.Tests
             File.WriteAllText(Path.Combine(home, "tasks.json"), "[{\"TaskName\":\"Mine\",\"TaskPath\":\"\\\\\",\"State\":\"Ready\",\"Execute\":\"a.exe\",\"Arguments\":\"\"},{\"TaskName\":\"Sys\",\"TaskPath\":\"\\\\Microsoft\\\\Windows\\\\\",\"State\":\"Ready\",\"Execute\":\"b.exe\",\"Arguments\":\"\"}]");
             string valueName = "BelmeFenTest" + Guid.NewGuid().ToString("N");
             using (var run = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")) run.SetValue(valueName, "/usr/bin/true --tray");
+            // A machine value of the same name under both HKLM views is two items, each with its own id.
+            foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+                using (var run = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view).CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")) run.SetValue(valueName, "/usr/bin/true --machine");
             try
             {
                 var scan = Bridge.Run("startup", "scan");
+                Assert.Equal(2, Bridge.Items(scan).Where(item => VaultJson.String(item, "valueName", "") == valueName && (string)item["hive"] == "LocalMachine").Select(Id).Distinct().Count());
                 var value = Find(scan, "valueName", valueName);
                 var task = Find(scan, "path", "\\Mine");
                 var system = Find(scan, "path", "\\Microsoft\\Windows\\Sys");
@@ -59,6 +63,8 @@ namespace BelmeFen.Tests
             finally
             {
                 using (var run = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true)) run.DeleteValue(valueName, false);
+                foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+                    using (var run = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view).OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true)) run.DeleteValue(valueName, false);
             }
         }
 
