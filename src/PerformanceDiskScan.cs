@@ -192,9 +192,9 @@ ConvertTo-Json -InputObject ([PSCustomObject]$out) -Depth 5 -Compress";
             // default maximum JSON length.
             var root = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(result.StandardOutput) as Dictionary<string, object>;
             if (root == null) throw new InvalidOperationException("事件日志查询输出无法解析。");
-            var errors = StringList(root.TryGetValue("Errors", out object e) ? e : null);
-            var wer = PerformanceData.ObjectList(root.TryGetValue("Wer", out object w) ? w : null);
-            var system = PerformanceData.ObjectList(root.TryGetValue("System", out object s) ? s : null);
+            var errors = StringList(root.TryGetValue("Errors", out object errorObject) ? errorObject : null);
+            var wer = PerformanceData.ObjectList(root.TryGetValue("Wer", out object werObject) ? werObject : null);
+            var system = PerformanceData.ObjectList(root.TryGetValue("System", out object systemObject) ? systemObject : null);
             // Each message is cut to 4000 characters to bound the size of the response and the
             // journal.
             foreach (var item in wer.Concat(system)) item["Message"] = PerformanceData.TrimOutput(PerformanceData.String(item, "Message"), 4000);

@@ -132,10 +132,10 @@ namespace BelmeFen
                     // Turning on extension access to a credential requires confirmed=true; without
                     // nativeAllowed, no confirmation is needed.
                     if (request.BoolOption("nativeAllowed", false) && !request.BoolOption("confirmed", false)) return FeatureResponse.Error("允许扩展读取此条目的凭据需要用户明确设置 confirmed=true。");
-                    bool generatedId = !request.Options.ContainsKey("nativeAllowed") && !string.IsNullOrEmpty(request.Option("id", ""));
+                    bool keepNativeAllowed = !request.Options.ContainsKey("nativeAllowed") && !string.IsNullOrEmpty(request.Option("id", ""));
                     // The password is passed as null when the key is absent, which is distinct
                     // from an explicit empty password.
-                    var entry = vault.SaveEntry(EmptyToNull(request.Option("id", "")), request.Option("title", ""), request.Option("site", request.Option("origin", "")), request.Option("username", ""), request.Options.ContainsKey("password") ? request.Option("password", "") : null, request.Option("notes", ""), request.BoolOption("nativeAllowed", false), generatedId);
+                    var entry = vault.SaveEntry(EmptyToNull(request.Option("id", "")), request.Option("title", ""), request.Option("site", request.Option("origin", "")), request.Option("username", ""), request.Options.ContainsKey("password") ? request.Option("password", "") : null, request.Option("notes", ""), request.BoolOption("nativeAllowed", false), keepNativeAllowed);
                     return FeatureResponse.Success("条目已加密保存。", new Dictionary<string, object> { { "entry", entry } });
                 }
                 case "delete":
