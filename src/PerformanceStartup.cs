@@ -343,7 +343,7 @@ ConvertTo-Json -InputObject $tasks -Depth 4 -Compress", "", 120000, cancellation
             RegistryHive hive = (RegistryHive)Enum.Parse(typeof(RegistryHive), PerformanceData.String(item, "hive", ""), true);
             // The view is restored from the integer stored at scan, so the write goes to the same
             // redirected key that was read.
-            RegistryView view = (RegistryView)(int)PerformanceData.Long(item, "view", 0);
+            RegistryView view = (RegistryView)PerformanceData.Long(item, "view", 0);
             string path = PerformanceData.String(item, "registryPath", "");
             string valueName = PerformanceData.String(item, "valueName", "");
             string expectedSource = PerformanceData.String(item, "originalCommand", "");

@@ -386,7 +386,7 @@ namespace BelmeFen
         /// case.
         /// </summary>
         private static RegistryHive Hive(Dictionary<string, object> item) { return (RegistryHive)Enum.Parse(typeof(RegistryHive), PerformanceData.String(item, "hive"), true); }
-        private static RegistryView View(Dictionary<string, object> item) { return (RegistryView)(int)PerformanceData.Long(item, "view", 0); }
+        private static RegistryView View(Dictionary<string, object> item) { return (RegistryView)PerformanceData.Long(item, "view", 0); }
 
         /// <summary>
         /// Only ASCII letters are rotated; all other characters pass through unchanged. Applying it

@@ -491,8 +491,8 @@ namespace BelmeFen
                         // The key's default value holds the executable path. Surrounding quotes
                         // are trimmed, and registry errors are ignored so detection continues with
                         // the other hive.
-                        object value = key == null ? null : key.GetValue("") as string;
-                        if (value != null && !string.IsNullOrWhiteSpace(value as string)) AddCandidate(candidates, kind, name, ((string)value).Trim('"'));
+                        string value = key == null ? null : key.GetValue("") as string;
+                        if (!string.IsNullOrWhiteSpace(value)) AddCandidate(candidates, kind, name, value.Trim('"'));
                     }
                 }
                 catch { }
