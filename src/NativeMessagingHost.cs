@@ -135,10 +135,10 @@ namespace BelmeFen
                 else manifest["allowed_origins"] = ids.Select(id => "chrome-extension://" + id.ToLowerInvariant() + "/").OrderBy(item => item, StringComparer.Ordinal).ToList();
                 VaultFile.WriteJsonAtomic(manifestPath, manifest);
                 var registryPath = target == "firefox"
-                    ? @"Software\Mozilla\NativeMessagingHosts\com.belmefen.vault"
+                    ? @"Software\Mozilla\NativeMessagingHosts\" + ManifestName
                     : target == "chrome"
-                        ? @"Software\Google\Chrome\NativeMessagingHosts\com.belmefen.vault"
-                        : @"Software\Microsoft\Edge\NativeMessagingHosts\com.belmefen.vault";
+                        ? @"Software\Google\Chrome\NativeMessagingHosts\" + ManifestName
+                        : @"Software\Microsoft\Edge\NativeMessagingHosts\" + ManifestName;
                 using var key = Registry.CurrentUser.CreateSubKey(registryPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if (key == null) throw new UnauthorizedAccessException("无法创建 HKCU Native Messaging 注册表项。");
                 // The key's default value points at the manifest file; this is how the browser
